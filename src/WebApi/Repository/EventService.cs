@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using net.xBei.Helper;
-using net.xBei.ScheduleBackground;
 
 namespace net.xBei.WebApi.Repository;
 

@@ -1,4 +1,3 @@
-using net.xBei.ScheduleBackground;
 using System.Collections.Concurrent;
 
 namespace net.xBei.WebApi.Repository;
