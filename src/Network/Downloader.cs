@@ -10,7 +10,7 @@ namespace net.xBei.Network;
 
 public class Downloader
 {
-    private readonly Regex FILENAME_REG = new Regex("filename=(.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private readonly Regex FILENAME_REG = new Regex("filename=\"?([^\";]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private readonly HttpClient _client;
     public Downloader(HttpClient client)
     {

@@ -78,7 +78,7 @@ namespace net.xBei.Security
 						cs.FlushFinalBlock();
 						sw.Flush();
 					}
-					return Convert.ToBase64String(ms.GetBuffer(), 0, (int)ms.Length);
+					return Convert.ToBase64String(ms.ToArray());
 				}
 			}
 		}
@@ -114,6 +114,7 @@ namespace net.xBei.Security
 				des.Key = System.Text.Encoding.ASCII.GetBytes(key);
 				des.Mode = CipherMode.CBC;
 				des.Padding = PaddingMode.PKCS7;
+				des.IV = new byte[8];
 				var ct = des.CreateEncryptor();
 				var by = System.Text.Encoding.ASCII.GetBytes(data);
 				return Convert.ToBase64String(ct.TransformFinalBlock(by, 0, by.Length));
@@ -127,6 +128,7 @@ namespace net.xBei.Security
 				des.Key = System.Text.Encoding.ASCII.GetBytes(key);
 				des.Mode = CipherMode.CBC;
 				des.Padding = PaddingMode.PKCS7;
+				des.IV = new byte[8];
 				var ict = des.CreateDecryptor();
 				string result = "";
 				try

@@ -126,7 +126,7 @@ public class EventService
     /// Removes only function handlers whose delegate equals the given one; handlers created from a
     /// service are never removed here.
     /// </summary>
-    public EventService RemoveEvent<T>(string eventKey, Func<T, bool> handler)
+    public EventService RemoveEvent<T>(string eventKey, Func<T, Task<bool>> handler)
     {
         if (!events.TryGetValue(eventKey, out var eventList1) || eventList1 == null)
             return this;
