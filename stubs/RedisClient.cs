@@ -39,7 +39,7 @@ public class RedisClient
 
     public Task<bool> SetValueAsync<T>(string key, T data, int seconds)
     {
-        return SetValueAsync(key, JsonSerializer.Serialize(data), seconds);
+        return SetValueAsync(key, (RedisValue)JsonSerializer.Serialize(data), seconds);
     }
 
     public async Task<T?> GetObjectAsync<T>(string key) where T : class

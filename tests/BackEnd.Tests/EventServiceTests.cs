@@ -7,12 +7,6 @@ public class EventServiceTests
 {
     private readonly EventService bus = new(NullLogger<EventService>.Instance);
 
-    internal static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
     [Fact]
     public async Task FireDeliversToEveryHandlerOfTheKey()
     {
@@ -30,7 +24,7 @@ public class EventServiceTests
         await bus.FireAsync("k", 5);
         int first = 0, second = 0;
         bus.On<int>("a", "k", d => { Interlocked.Add(ref first, d); return Task.FromResult(true); });
-        await Until(() => first == 5);
+        await Poll.Until(() => first == 5);
         bus.On<int>("b", "k", d => { Interlocked.Add(ref second, d); return Task.FromResult(true); });
         await Task.Delay(200);
         Assert.Equal(5, first);

@@ -50,7 +50,7 @@ public class NetworkAndResponseTests
         await new FileResponse(tmp, "text/plain", "a.txt").ExecuteResultAsync(new ActionContext(http, new RouteData(), new ActionDescriptor()));
         Assert.Equal("content", Encoding.UTF8.GetString(((MemoryStream)http.Response.Body).ToArray()));
         Assert.StartsWith("attachment; filename=\"a.txt\"", http.Response.Headers.ContentDisposition.ToString());
-        await EventServiceTests.Until(() => !File.Exists(tmp));
+        await Poll.Until(() => !File.Exists(tmp));
     }
 
     [Fact]
