@@ -11,6 +11,7 @@ using net.xBei.WebApi.Filters;
 using net.xBei.WebApi.Repository;
 using net.xBei.WebApi.Repository.HealthChecks;
 using xBei.Redis.Extension;
+using Item = BackEnd.Tests.RepositoryTests.Item;
 
 namespace BackEnd.Tests;
 
@@ -21,8 +22,6 @@ public class RedisTests
 {
     private readonly RedisClient client = new("localhost:6379");
     private readonly string prefix = "test-" + Guid.NewGuid().ToString("N");
-
-    public class Item { public string? Name { get; set; } }
 
     [Fact]
     public async Task ApiTimerFilterTimingsReachRedis()
