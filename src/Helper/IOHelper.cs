@@ -22,6 +22,6 @@ public static class IOHelper
         {
             return false;
         }
-        return !File.Exists(path);
+        return true;
     }
 }
