@@ -22,6 +22,7 @@ public class Downloader
         string? tmpFileName=null;
         string? ContentType=null;
         var res = await _client.GetAsync(urlToDownload, HttpCompletionOption.ResponseHeadersRead);
+        res.EnsureSuccessStatusCode();
         var headers = res.Content.Headers;
         if (headers.TryGetValues("Content-Type",out var valuesContentType)){
             ContentType= valuesContentType.FirstOrDefault();

@@ -13,13 +13,13 @@ namespace net.xBei.Repository;
 /// <summary>
 /// 内存+文件缓存仓库实现
 /// </summary>
-public class MemoryFileCacheRepository : ICacheRepository
+public class MemoryFileCacheRepository : ICacheRepository, IDisposable
 {
     private readonly string keyPrefix;
     public string KeyPrefix => keyPrefix;
 
     private readonly ConcurrentDictionary<string, CacheItem> memoryCache = new();
-    private readonly ConcurrentDictionary<string, List<string>> dependents = new();
+    private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, bool>> dependents = new();
     private readonly ConcurrentDictionary<string, bool> allKeysSet = new();
     private readonly string cacheDir;
     private readonly Timer? cleanupTimer;
@@ -65,8 +65,8 @@ public class MemoryFileCacheRepository : ICacheRepository
         if (dependent != null)
         {
             var depKey = "dependent:" + dependent.GetKey();
-            var keys = dependents.GetOrAdd(depKey, _ => new List<string>());
-            keys.Add(key);
+            var keys = dependents.GetOrAdd(depKey, _ => new ConcurrentDictionary<string, bool>());
+            keys[key] = true;
         }
     }
 
@@ -111,7 +111,7 @@ public class MemoryFileCacheRepository : ICacheRepository
         var depKey = dependent.GetKey();
         if (dependents.TryRemove("dependent:" + depKey, out var keys))
         {
-            foreach (var key in keys)
+            foreach (var key in keys.Keys)
             {
                 await RemoveAsync(key);
             }
@@ -148,9 +148,18 @@ public class MemoryFileCacheRepository : ICacheRepository
         {
             memoryCache.TryRemove(key, out _);
             allKeysSet.TryRemove(key, out _);
-            DeleteFile(key);
+            try
+            {
+                DeleteFile(key);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // A locked file stays; reads skip it as expired and the next write replaces it.
+            }
         }
     }
+
+    public void Dispose() => cleanupTimer?.Dispose();
 
     private void SaveToFile(string key, CacheItem item)
     {

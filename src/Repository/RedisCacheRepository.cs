@@ -34,9 +34,11 @@ public class RedisCacheRepository : ICacheRepository
             {
                 if (dependent != null)
                 {
+                    await redisClient.Database.ListRemoveAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
                     await redisClient.EnqueueAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey, 0);
                 }
                 await redisClient.SetValueAsync(prefixedKey, data, seconds);
+                await redisClient.Database.ListRemoveAsync(allKeysList, prefixedKey);
                 await redisClient.EnqueueAsync(allKeysList, prefixedKey, 0); // 记录所有key
             });
         }
@@ -44,9 +46,11 @@ public class RedisCacheRepository : ICacheRepository
         {
             if (dependent != null)
             {
+                await redisClient.Database.ListRemoveAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
                 await redisClient.EnqueueAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey, 0);
             }
             await redisClient.SetValueAsync(prefixedKey, data, seconds);
+            await redisClient.Database.ListRemoveAsync(allKeysList, prefixedKey);
             await redisClient.EnqueueAsync(allKeysList, prefixedKey, 0); // 记录所有key
         }
 

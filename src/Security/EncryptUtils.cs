@@ -116,7 +116,7 @@ namespace net.xBei.Security
 				des.Padding = PaddingMode.PKCS7;
 				des.IV = new byte[8];
 				var ct = des.CreateEncryptor();
-				var by = System.Text.Encoding.ASCII.GetBytes(data);
+				var by = System.Text.Encoding.UTF8.GetBytes(data);
 				return Convert.ToBase64String(ct.TransformFinalBlock(by, 0, by.Length));
 			}
 		}
@@ -134,7 +134,7 @@ namespace net.xBei.Security
 				try
 				{
 					var by = Convert.FromBase64String(data);
-					result = System.Text.Encoding.ASCII.GetString(ict.TransformFinalBlock(by, 0, by.Length));
+					result = System.Text.Encoding.UTF8.GetString(ict.TransformFinalBlock(by, 0, by.Length));
 
 				}
 				catch (Exception)

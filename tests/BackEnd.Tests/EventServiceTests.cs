@@ -61,4 +61,16 @@ public class EventServiceTests
         await bus.FireAsync("k", "text");
         Assert.Equal(0, calls);
     }
+
+    [Fact]
+    public async Task HandlerMayRemoveItselfWhileFired()
+    {
+        var calls = 0;
+        Func<int, Task<bool>>? once = null;
+        once = _ => { calls++; bus.RemoveEvent("k", once!); return Task.FromResult(true); };
+        bus.On("a", "k", once);
+        await bus.FireAsync("k", 1);
+        Assert.Equal(1, calls);
+        Assert.False(bus.HasRegister("k"));
+    }
 }

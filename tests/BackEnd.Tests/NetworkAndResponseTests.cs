@@ -11,13 +11,13 @@ namespace BackEnd.Tests;
 
 public class NetworkAndResponseTests
 {
-    private class Answer(Action<HttpContent> headers) : HttpMessageHandler
+    private class Answer(Action<HttpContent> headers, HttpStatusCode status = HttpStatusCode.OK) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var content = new StringContent("body", Encoding.UTF8, "text/plain");
             headers(content);
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = content });
+            return Task.FromResult(new HttpResponseMessage(status) { Content = content });
         }
     }
 
@@ -41,15 +41,24 @@ public class NetworkAndResponseTests
     }
 
     [Fact]
+    public async Task DownloaderThrowsOnAnErrorStatus()
+    {
+        var client = new HttpClient(new Answer(_ => { }, HttpStatusCode.NotFound));
+        await Assert.ThrowsAsync<HttpRequestException>(() => new Downloader(client).DownloadStreamAsync("http://localhost/a"));
+    }
+
+    [Fact]
     public async Task FileResponseSendsAttachmentThenDeletesIt()
     {
         var tmp = Path.GetTempFileName();
         await File.WriteAllTextAsync(tmp, "content");
         var http = new DefaultHttpContext();
         http.Response.Body = new MemoryStream();
-        await new FileResponse(tmp, "text/plain", "a.txt").ExecuteResultAsync(new ActionContext(http, new RouteData(), new ActionDescriptor()));
+        await new FileResponse(tmp, "text/plain", "a b.txt").ExecuteResultAsync(new ActionContext(http, new RouteData(), new ActionDescriptor()));
         Assert.Equal("content", Encoding.UTF8.GetString(((MemoryStream)http.Response.Body).ToArray()));
-        Assert.StartsWith("attachment; filename=\"a.txt\"", http.Response.Headers.ContentDisposition.ToString());
+        var disposition = http.Response.Headers.ContentDisposition.ToString();
+        Assert.StartsWith("attachment; filename=\"", disposition);
+        Assert.EndsWith("filename*=UTF-8''a%20b.txt", disposition);
         await Poll.Until(() => !File.Exists(tmp));
     }
 
@@ -60,8 +69,8 @@ public class NetworkAndResponseTests
         var fromFile = (FileStreamResult)FileResponse.Create(tmp, "text/plain", "a b.txt");
         Assert.Equal("a b.txt", fromFile.FileDownloadName);
         fromFile.FileStream.Dispose();
-        Assert.Equal("a+b.txt", ((FileContentResult)FileResponse.Create([1], "text/plain", "a b.txt")).FileDownloadName);
-        Assert.Equal("a+b.txt", ((FileStreamResult)FileResponse.Create(new MemoryStream(), "text/plain", "a b.txt")).FileDownloadName);
+        Assert.Equal("a b.txt", ((FileContentResult)FileResponse.Create([1], "text/plain", "a b.txt")).FileDownloadName);
+        Assert.Equal("a b.txt", ((FileStreamResult)FileResponse.Create(new MemoryStream(), "text/plain", "a b.txt")).FileDownloadName);
         File.Delete(tmp);
     }
 }

@@ -56,6 +56,7 @@ public class RedisTests
     {
         ICacheRepository repo = new RedisCacheRepository(client, prefix + ":");
         var group = new ICacheRepository.CacheDependent("group");
+        await repo.SetAsync("a", new Item(), 60, group);
         await repo.SetAsync("a", new Item { Name = "x" }, 60, group);
         await repo.SetAsync("b", new Item(), 60, group);
         await repo.SetAsync("c", new Item(), 60);

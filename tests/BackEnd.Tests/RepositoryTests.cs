@@ -67,6 +67,23 @@ public class RepositoryTests
         Assert.Equal(0, service.TaskCount);
     }
 
+    private class Reloading(EventService bus) : Counting(bus)
+    {
+        public override Task ReloadQueueAsync()
+        {
+            Queue.Enqueue(new() { Data = 1 });
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task QueueServiceProcessesReloadedItems()
+    {
+        using var service = new Reloading(new EventService(NullLogger<EventService>.Instance));
+        await service.StartAsync(CancellationToken.None);
+        await Poll.Until(() => service.Calls == 1);
+    }
+
     [Fact]
     public async Task ReadyHealthCheckNeedsEveryCheck()
     {

@@ -25,10 +25,12 @@ public class SecurityTests
         Assert.Equal(text, EncryptUtils.DesDecrypt(encrypted, "12345678", "abcdefgh"));
     }
 
-    [Fact]
-    public void Des3RoundTrips()
+    [Theory]
+    [InlineData("hello world, a longer text")]
+    [InlineData("你好，世界")]
+    public void Des3RoundTrips(string text)
     {
-        const string key = "123456789012345678901234", text = "hello world, a longer text";
+        const string key = "123456789012345678901234";
         var encrypted = EncryptUtils.Des3Encrypt(text, key);
         Assert.NotEqual(text, encrypted);
         Assert.Equal(text, EncryptUtils.Des3Decrypt(encrypted, key));

@@ -33,7 +33,7 @@ public class EventService
         List<IEventService> services = [];
         // Only handlers created from an IEventService expose a Service value; function handlers
         // yield none and are skipped here.
-        foreach (object current in events.Values.SelectMany(i => i).Where(i => i != null))
+        foreach (object current in events.Values.SelectMany(Snapshot).Where(i => i != null))
         {
             try
             {
@@ -65,7 +65,8 @@ public class EventService
     {
         // Reset before adding so a later read of Services includes this handler.
         lazyServices = new Lazy<IEnumerable<IEventService>>(() => BuildServices(), LazyThreadSafetyMode.ExecutionAndPublication);
-        events.GetOrAdd(eventHandler.EventKey, _ => []).Add(eventHandler);
+        var handlers = events.GetOrAdd(eventHandler.EventKey, _ => []);
+        lock (handlers) handlers.Add(eventHandler);
         if (logger.IsEnabled(LogLevel.Information))
         {
             logger.LogInformation("EventService 注册 {EventName}（{EventKey}）", eventHandler.Name, eventHandler.EventKey);
@@ -82,7 +83,7 @@ public class EventService
         {
             logger.LogInformation("EventService {EventName} （{EventKey}）有历史触发", eventHandler.Name, eventHandler.EventKey);
         }
-        foreach (var item in event2)
+        foreach (var item in Snapshot(event2))
         {
             try
             {
@@ -117,7 +118,7 @@ public class EventService
         if (!events.TryRemove(eventName, out var eventList1))
             return this;
 
-        eventList1?.Clear();
+        lock (eventList1) eventList1.Clear();
         lazyServices = new Lazy<IEnumerable<IEventService>>(() => BuildServices(), LazyThreadSafetyMode.ExecutionAndPublication);
         return this;
     }
@@ -131,10 +132,10 @@ public class EventService
         if (!events.TryGetValue(eventKey, out var eventList1) || eventList1 == null)
             return this;
 
-        var removeList = eventList1.OfType<Event<T>>().Where(e => e.ServiceType == EventServiceType.Function && e.Handler.Equals(handler)).ToList();
+        var removeList = Snapshot(eventList1).OfType<Event<T>>().Where(e => e.ServiceType == EventServiceType.Function && e.Handler.Equals(handler)).ToList();
         foreach (var toRemove in removeList)
         {
-            eventList1.Remove(toRemove);
+            lock (eventList1) eventList1.Remove(toRemove);
             
             if (logger.IsEnabled(LogLevel.Information))
             {
@@ -168,7 +169,7 @@ public class EventService
         {
             var tasks = new List<Task>();
 
-            foreach (var i in eventList1)
+            foreach (var i in Snapshot(eventList1))
             {
                 tasks.Add(ProcessHandlerAsync(i, eventKey, data));
             }
@@ -183,8 +184,17 @@ public class EventService
             }
             
             List<object> eventList2 = this.eventList.GetOrAdd(eventKey, _ => []);
-            eventList2.Add(data!);
+            lock (eventList2) eventList2.Add(data!);
         }
+    }
+
+    /// <summary>
+    /// Handler and pending lists change under their own lock; readers walk a copy, so a handler may
+    /// register or remove handlers while an event fires.
+    /// </summary>
+    private static List<object> Snapshot(List<object> list)
+    {
+        lock (list) return [.. list];
     }
 
     /// <summary>

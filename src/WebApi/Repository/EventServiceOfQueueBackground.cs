@@ -98,6 +98,12 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
             this.logger.LogInformation("[{Name}]加载任务队列...", Name);
             await ReloadQueueAsync();
             this.logger.LogInformation("[{Name}]加载任务队列完成", Name);
+            // The first loop may already have ended on an empty queue.
+            if (!queue.IsEmpty && !isRunning)
+            {
+                isRunning = true;
+                _ = StartAsync(CancellationToken.None);
+            }
         });
     }
 
@@ -137,6 +143,12 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
 
         await Task.WhenAll(tasks.Where(t => !t.IsCompleted));
         isRunning = false;
+        // An item enqueued after the last empty dequeue found the loop still running.
+        if (!queue.IsEmpty && !stoppingToken.IsCancellationRequested)
+        {
+            isRunning = true;
+            _ = StartAsync(CancellationToken.None);
+        }
     }
 
     private async Task ProcessQueueItemAsync(EventData<T> data, CancellationToken cancellationToken)

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using System.Text;
 using System.Web;
 using net.xBei.Helper;
 
@@ -20,7 +19,7 @@ public class FileResponse: IActionResult
     }
 
     /// <summary>
-    /// Uses the file name as given, while the byte and stream overloads URL-encode it.
+    /// The name is given as it is; the framework encodes it for the Content-Disposition header.
     /// </summary>
     public static IActionResult Create(string @file, string contentType, string fileName)
     {
@@ -35,7 +34,7 @@ public class FileResponse: IActionResult
     {
         return new FileContentResult(buffer, contentType)
         {
-            FileDownloadName = HttpUtility.UrlEncode(fileName),
+            FileDownloadName = fileName,
             EnableRangeProcessing = true
         };
     }
@@ -44,7 +43,7 @@ public class FileResponse: IActionResult
     {
         return new FileStreamResult(stream, contentType)
         {
-            FileDownloadName = HttpUtility.UrlEncode(fileName),
+            FileDownloadName = fileName,
             EnableRangeProcessing = true
         };
     }
@@ -58,7 +57,7 @@ public class FileResponse: IActionResult
         context.HttpContext.Response.ContentType = ContentType;
         // filename* carries the UTF-8 percent-encoded name for clients that support it; filename
         // is the fallback.
-        context.HttpContext.Response.Headers.Append("Content-Disposition", $"attachment; filename=\"{HttpUtility.UrlEncode(FileName)}\"; filename*=UTF-8''{HttpUtility.UrlEncode(FileName, Encoding.UTF8)}");
+        context.HttpContext.Response.Headers.Append("Content-Disposition", $"attachment; filename=\"{HttpUtility.UrlEncode(FileName)}\"; filename*=UTF-8''{Uri.EscapeDataString(FileName)}");
         using FileStream str = System.IO.File.OpenRead(file);
         await str.CopyToAsync(context.HttpContext.Response.Body);
         
