@@ -12,7 +12,7 @@ public class EventService
     private Lazy<IEnumerable<IEventService>> lazyServices;
     private readonly ILogger<EventService> logger;
     private readonly ConcurrentDictionary<string, List<object>> events = new();
-    private readonly ConcurrentDictionary<string, List<object>> eventList = new();
+    private readonly ConcurrentDictionary<string, List<object>> pendingEvents = new();
 
     public EventService(ILogger<EventService> logger)
     {
@@ -53,8 +53,7 @@ public class EventService
             }
         }
 
-        IEnumerable<IEventService> result = services;
-        return result;
+        return services;
     }
 
     /// <summary>
@@ -71,11 +70,11 @@ public class EventService
         {
             logger.LogInformation("EventService 注册 {EventName}（{EventKey}）", eventHandler.Name, eventHandler.EventKey);
         }
-        if (eventList.IsEmpty)
+        if (pendingEvents.IsEmpty)
         {
             return this;
         }
-        if (!eventList.TryRemove(eventHandler.EventKey, out var event2))
+        if (!pendingEvents.TryRemove(eventHandler.EventKey, out var pending))
         {
             return this;
         }
@@ -83,7 +82,7 @@ public class EventService
         {
             logger.LogInformation("EventService {EventName} （{EventKey}）有历史触发", eventHandler.Name, eventHandler.EventKey);
         }
-        foreach (var item in Snapshot(event2))
+        foreach (var item in Snapshot(pending))
         {
             try
             {
@@ -115,10 +114,10 @@ public class EventService
         if (!events.ContainsKey(eventName))
             return this;
 
-        if (!events.TryRemove(eventName, out var eventList1))
+        if (!events.TryRemove(eventName, out var handlers))
             return this;
 
-        lock (eventList1) eventList1.Clear();
+        lock (handlers) handlers.Clear();
         lazyServices = new Lazy<IEnumerable<IEventService>>(() => BuildServices(), LazyThreadSafetyMode.ExecutionAndPublication);
         return this;
     }
@@ -129,13 +128,13 @@ public class EventService
     /// </summary>
     public EventService RemoveEvent<T>(string eventKey, Func<T, Task<bool>> handler)
     {
-        if (!events.TryGetValue(eventKey, out var eventList1) || eventList1 == null)
+        if (!events.TryGetValue(eventKey, out var handlers) || handlers == null)
             return this;
 
-        var removeList = Snapshot(eventList1).OfType<Event<T>>().Where(e => e.ServiceType == EventServiceType.Function && e.Handler.Equals(handler)).ToList();
+        var removeList = Snapshot(handlers).OfType<Event<T>>().Where(e => e.ServiceType == EventServiceType.Function && e.Handler.Equals(handler)).ToList();
         foreach (var toRemove in removeList)
         {
-            lock (eventList1) eventList1.Remove(toRemove);
+            lock (handlers) handlers.Remove(toRemove);
             
             if (logger.IsEnabled(LogLevel.Information))
             {
@@ -145,7 +144,7 @@ public class EventService
 
         // Dropping the empty key makes HasRegister false again, so later fires go to the pending
         // list.
-        if (eventList1.Count == 0)
+        if (handlers.Count == 0)
         {
             events.TryRemove(eventKey, out _);
         }
@@ -165,11 +164,11 @@ public class EventService
     /// </summary>
     public async Task FireAsync<T>(string eventKey, T data)
     {
-        if (events.TryGetValue(eventKey, out List<object>? eventList1))
+        if (events.TryGetValue(eventKey, out List<object>? handlers))
         {
             var tasks = new List<Task>();
 
-            foreach (var i in Snapshot(eventList1))
+            foreach (var i in Snapshot(handlers))
             {
                 tasks.Add(ProcessHandlerAsync(i, eventKey, data));
             }
@@ -183,8 +182,8 @@ public class EventService
                 logger.LogWarning("EventService 触发 {eventName} 失败 -- 没有对应的事件。{data}", eventKey, data == null ? null : JsonHelper.ToJson(data));
             }
             
-            List<object> eventList2 = this.eventList.GetOrAdd(eventKey, _ => []);
-            lock (eventList2) eventList2.Add(data!);
+            List<object> pending = pendingEvents.GetOrAdd(eventKey, _ => []);
+            lock (pending) pending.Add(data!);
         }
     }
 
@@ -208,8 +207,8 @@ public class EventService
         {
             try
             {
-                var inc = (Event<T>)handler;
-                bool r = await inc.Handler(data);
+                var eventHandler = (Event<T>)handler;
+                await eventHandler.Handler(data);
                 // The handler's bool result is ignored; only an exception causes a retry.
                 break;
             }
