@@ -1,20 +1,19 @@
 using System;
 using System.Threading.Tasks;
-using System.Threading.Channels;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using StackExchange.Redis;
 using net.xBei.Helper;
 using net.xBei.WebApi.Repository;
 using net.xBei.WebApi.Filters;
+using xBei.Redis.Extension;
 namespace net.xBei.Repository;
 
 public class ApiTimerService : EventQueueBackgroundService<ApiTimerFilter.EventData>
 {
-    readonly global::xBei.Redis.Extension.RedisClient redisClient;
+    readonly RedisClient redisClient;
 
-    public ApiTimerService(global::xBei.Redis.Extension.RedisClient redisClient, EventService eventService, ILogger<ApiTimerFilter> logger) : base(eventService, logger)
+    public ApiTimerService(RedisClient redisClient, EventService eventService, ILogger<ApiTimerFilter> logger) : base(eventService, logger)
     {
         this.redisClient = redisClient;
     }

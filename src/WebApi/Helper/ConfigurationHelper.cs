@@ -42,12 +42,12 @@ public static class ConfigurationHelper
     /// Binds Settings to the section named by AutoLoadConfigurations, or to the type's name when
     /// the attribute is absent; returns the tuple so Configure calls can be chained.
     /// </summary>
-    public static (IServiceCollection services, IConfiguration configuration) Configure<Settings>(this (IServiceCollection services, IConfiguration configuration) inc)
+    public static (IServiceCollection services, IConfiguration configuration) Configure<Settings>(this (IServiceCollection services, IConfiguration configuration) setup)
         where Settings : class, IAutoLoadConfigurations
     {
         Type settingType = typeof(Settings);
         var attribute = settingType.GetCustomAttribute<AutoLoadConfigurationsAttribute>();
-        inc.services.Configure<Settings>(inc.configuration.GetSection(attribute?.SectionName ?? settingType.Name));
-        return inc;
+        setup.services.Configure<Settings>(setup.configuration.GetSection(attribute?.SectionName ?? settingType.Name));
+        return setup;
     }
 }
