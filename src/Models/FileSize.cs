@@ -30,19 +30,19 @@ namespace net.xBei.Models
         {
             if (Bytes >= 1099511627776)
             {
-                return $"{(double)(NumericHelper.Round(((double)Bytes / 1099511627776), 2))}T";
+                return $"{NumericHelper.Round((double)Bytes / 1099511627776, 2)}T";
             }
             else if (Bytes >= 1073741824)
             {
-                return $"{(double)(NumericHelper.Round(((double)Bytes / 1073741824), 2))}G";
+                return $"{NumericHelper.Round((double)Bytes / 1073741824, 2)}G";
             }
             else if (Bytes >= 1048576)
             {
-                return $"{(double)(NumericHelper.Round(((double)Bytes / 1048576), 2))}M";
+                return $"{NumericHelper.Round((double)Bytes / 1048576, 2)}M";
             }
             else if (Bytes >= 102)
             {
-                return $"{(double)(NumericHelper.Round(((double)Bytes / 1024), 2))}K";
+                return $"{NumericHelper.Round((double)Bytes / 1024, 2)}K";
             }
             else
             {
