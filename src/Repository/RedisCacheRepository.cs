@@ -77,7 +77,7 @@ public class RedisCacheRepository : ICacheRepository
     public async Task RemoveAsync(ICacheRepository.CacheDependent dependent)
     {
         var depKey = dependent.GetKey();
-        var list = await Task.FromResult(redisClient.GetList(keyPrefix + "dependent:" + depKey, 1, Int32.MaxValue));
+        var list = redisClient.GetList(keyPrefix + "dependent:" + depKey, 1, Int32.MaxValue);
         foreach (var it in list.Items)
         {
             if (string.IsNullOrWhiteSpace(it))
@@ -91,7 +91,7 @@ public class RedisCacheRepository : ICacheRepository
 
     public async Task ClearAsync()
     {
-        var list = await Task.FromResult(redisClient.GetList(allKeysList, 1, Int32.MaxValue)); // 获取所有key
+        var list = redisClient.GetList(allKeysList, 1, Int32.MaxValue); // 获取所有key
         foreach (var it in list.Items)
         {
             if (string.IsNullOrWhiteSpace(it))
