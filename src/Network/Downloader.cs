@@ -19,13 +19,13 @@ public class Downloader
 
     public async Task<FileData> DownloadStreamAsync(string urlToDownload, CancellationToken? cancellationToken=default)
     {
-        string? tmpFileName=null;
-        string? ContentType=null;
+        string? fileName=null;
+        string? contentType=null;
         var res = await _client.GetAsync(urlToDownload, HttpCompletionOption.ResponseHeadersRead);
         res.EnsureSuccessStatusCode();
         var headers = res.Content.Headers;
         if (headers.TryGetValues("Content-Type",out var valuesContentType)){
-            ContentType= valuesContentType.FirstOrDefault();
+            contentType= valuesContentType.FirstOrDefault();
         }
         if (headers.TryGetValues("Content-Disposition", out var values))
         {
@@ -33,12 +33,12 @@ public class Downloader
             if (!string.IsNullOrWhiteSpace(value) && FILENAME_REG.IsMatch(value))
             {
                 var m = FILENAME_REG.Match(value);
-                tmpFileName = m.Groups[1].Value;
+                fileName = m.Groups[1].Value;
             }
         }
         var stream= cancellationToken!=null? await res.Content.ReadAsStreamAsync(cancellationToken.Value): await res.Content.ReadAsStreamAsync();
 
-        return new FileData { Data=stream, FileName=tmpFileName, ContentType= ContentType };
+        return new FileData { Data=stream, FileName=fileName, ContentType= contentType };
     }
 
     public struct FileData

@@ -6,7 +6,7 @@ namespace net.xBei.WebApi.Models.Response;
 
 public class FileResponse: IActionResult
 {
-    private readonly string @file;
+    private readonly string file;
 
     public string FileName { get; }
     public string ContentType { get; }
@@ -53,13 +53,13 @@ public class FileResponse: IActionResult
     /// </summary>
     public async Task ExecuteResultAsync(ActionContext context)
     {
-        context.HttpContext.Response.StatusCode = 200;
+        context.HttpContext.Response.StatusCode = StatusCodes.Status200OK;
         context.HttpContext.Response.ContentType = ContentType;
         // filename* carries the UTF-8 percent-encoded name for clients that support it; filename
         // is the fallback.
         context.HttpContext.Response.Headers.Append("Content-Disposition", $"attachment; filename=\"{HttpUtility.UrlEncode(FileName)}\"; filename*=UTF-8''{Uri.EscapeDataString(FileName)}");
-        using FileStream str = System.IO.File.OpenRead(file);
-        await str.CopyToAsync(context.HttpContext.Response.Body);
+        using FileStream stream = System.IO.File.OpenRead(file);
+        await stream.CopyToAsync(context.HttpContext.Response.Body);
         
         // Runs after the stream's using scope ends, and retries every 100 ms until the delete
         // succeeds.
