@@ -67,8 +67,7 @@ namespace net.xBei.Security
 			byte[] ivs = System.Text.Encoding.ASCII.GetBytes(iv);
 			using (DES des = DES.Create())
 			{
-				MemoryStream ms;
-				using (ms = new MemoryStream())
+				using (MemoryStream ms = new MemoryStream())
 				{
 					CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(keys, ivs), CryptoStreamMode.Write);
 					using (StreamWriter sw = new StreamWriter(cs))
