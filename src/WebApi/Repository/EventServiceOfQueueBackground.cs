@@ -81,11 +81,7 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
             // The bus handler only enqueues and restarts the loop if it has stopped, so the firing
             // caller never waits on FireAsync.
             bool r = Enqueue(data);
-            if (!isRunning)
-            {
-                isRunning = true;
-                _ = StartAsync(CancellationToken.None);
-            }
+            StartIfStopped();
             return r;
         }));
 
@@ -99,10 +95,9 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
             await ReloadQueueAsync();
             this.logger.LogInformation("[{Name}]加载任务队列完成", Name);
             // The first loop may already have ended on an empty queue.
-            if (!queue.IsEmpty && !isRunning)
+            if (!queue.IsEmpty)
             {
-                isRunning = true;
-                _ = StartAsync(CancellationToken.None);
+                StartIfStopped();
             }
         });
     }
@@ -145,6 +140,17 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
         isRunning = false;
         // An item enqueued after the last empty dequeue found the loop still running.
         if (!queue.IsEmpty && !stoppingToken.IsCancellationRequested)
+        {
+            StartIfStopped();
+        }
+    }
+
+    /// <summary>
+    /// Starts the loop again unless it is running.
+    /// </summary>
+    private void StartIfStopped()
+    {
+        if (!isRunning)
         {
             isRunning = true;
             _ = StartAsync(CancellationToken.None);
@@ -219,10 +225,6 @@ public abstract class EventQueueBackgroundService<T> : BackgroundService, IEvent
             return;
         await Task.Delay(MillisecondsDelay * eventData.Times);
         queue.Enqueue(eventData);
-        if (!isRunning)
-        {
-            isRunning = true;
-            _ = StartAsync(CancellationToken.None);
-        }
+        StartIfStopped();
     }
 }
