@@ -34,26 +34,31 @@ public class RedisCacheRepository : ICacheRepository
             {
                 if (dependent != null)
                 {
-                    await redisClient.Database.ListRemoveAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
-                    await redisClient.EnqueueAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey, 0);
+                    await AddToKeyListAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
                 }
                 await redisClient.SetValueAsync(prefixedKey, data, seconds);
-                await redisClient.Database.ListRemoveAsync(allKeysList, prefixedKey);
-                await redisClient.EnqueueAsync(allKeysList, prefixedKey, 0); // 记录所有key
+                await AddToKeyListAsync(allKeysList, prefixedKey); // 记录所有key
             });
         }
         else
         {
             if (dependent != null)
             {
-                await redisClient.Database.ListRemoveAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
-                await redisClient.EnqueueAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey, 0);
+                await AddToKeyListAsync(keyPrefix + "dependent:" + dependent.GetKey(), prefixedKey);
             }
             await redisClient.SetValueAsync(prefixedKey, data, seconds);
-            await redisClient.Database.ListRemoveAsync(allKeysList, prefixedKey);
-            await redisClient.EnqueueAsync(allKeysList, prefixedKey, 0); // 记录所有key
+            await AddToKeyListAsync(allKeysList, prefixedKey); // 记录所有key
         }
 
+    }
+
+    /// <summary>
+    /// Appends the key to a key list once: an earlier entry for it is removed first.
+    /// </summary>
+    private async Task AddToKeyListAsync(string listKey, string prefixedKey)
+    {
+        await redisClient.Database.ListRemoveAsync(listKey, prefixedKey);
+        await redisClient.EnqueueAsync(listKey, prefixedKey, 0);
     }
 
     public async Task<T?> GetAsync<T>(string key) where T : class, new()
